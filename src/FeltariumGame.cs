@@ -230,11 +230,9 @@ namespace Feltarium
                 if (botWait > 0f) { return; }
                 if (rules.BallInHand)
                 {
-                    // Rotation placement is planned at Beginner strength whatever level is chosen.
-                    // Only the aim in PrepareBotAim uses botDifficulty.
                     if (!(botRotationOpponent
                         ? BotShotPlanner.TryPlaceRotationCue(simulation, UiRotationTarget,
-                            UiRotationKitchen, BotDifficulty.Beginner, out botPlacement)
+                            UiRotationKitchen, botDifficulty, out botPlacement)
                         : BotShotPlanner.TryPlaceCue(simulation, rules, out botPlacement)))
                     {
                         // In rotation the turn belongs to the session, which has no local expiry,
