@@ -13,13 +13,12 @@ namespace Feltarium
         private const float TickSeconds = 0.01f;
         // A shot still moving after 60 s (6000 ticks) means the simulation is stuck.
         private const int MaxShotTicks = 6000;
-        private const int KeptEvents = 256;
         private const float BreakSpeed = 3.8f;
         private const int ScratchTicks = 1000;
         public readonly string Id;
         internal readonly PoolSimulation Simulation = new PoolSimulation();
         private readonly RotationConfig config;
-        private readonly List<MatchEvent> events = new List<MatchEvent>();
+        private readonly MatchEventLog events = new MatchEventLog();
         private readonly Queue<RotationShot> shots = new Queue<RotationShot>();
         private readonly long[] lastNumbers = new long[2];
         // Clocks are counted in whole ticks, so a limit of N s runs out after exactly N·100.
@@ -29,7 +28,6 @@ namespace Feltarium
         private int player, winner = -1, shotLeft, shotTicks, reported, target;
         private bool breakShot = true, draw, cushionAfterContact;
         private string message = "Автоматическое разбитие";
-        private long lastEvent;
 
         public long TickNumber { get; private set; }
         /// <summary>Ball in hand after a scratch is placed behind the head string.</summary>
@@ -104,7 +102,7 @@ namespace Feltarium
             for (; reported < Simulation.Pocketed.Count; reported++)
             {
                 var pocketed = Simulation.Pocketed[reported];
-                Emit(MatchEventKind.BallPocketed, player, pocketed.Number, pocketed.Pocket);
+                events.Emit(MatchEventKind.BallPocketed, player, pocketed.Number, pocketed.Pocket);
             }
             if (!Simulation.Settled)
             {
@@ -129,7 +127,7 @@ namespace Feltarium
             }
             Respot(dropped);
             bool scratched = !Simulation.Cue.InPlay;
-            Emit(MatchEventKind.TurnResolved, player);
+            events.Emit(MatchEventKind.TurnResolved, player);
             message = "Первый удар";
             BeginTurn(player, scratched, scratched);
         }
@@ -159,10 +157,10 @@ namespace Feltarium
                 Combos = foul == null ? AlternatingRotationRules.Combos(Simulation, counted).ToArray() : new string[0],
                 FoulType = foul
             });
-            if (foul != null) { Emit(MatchEventKind.Foul, shooter); }
-            Emit(MatchEventKind.TurnResolved, shooter);
+            if (foul != null) { events.Emit(MatchEventKind.Foul, shooter); }
+            events.Emit(MatchEventKind.TurnResolved, shooter);
             message = foul == "scratch" ? "Фол: биток в лузе" : foul == "wrong_first" ? "Фол: неверная цель"
-                : foul == "no_rail" ? "Фол: не было борта" : "Засчитано: " + counted.Count;
+                : foul == "no_rail" ? "Фол: не было борта" : counted.Count > 0 ? "Засчитано: " + counted.Count : "Промах";
             if (foul == "scratch" && config.ScratchPenalty == RotationScratchPenalty.TenSeconds)
             {
                 clockTicks[shooter] = Math.Max(0, clockTicks[shooter] - ScratchTicks);
@@ -188,8 +186,8 @@ namespace Feltarium
                 TargetBefore = AlternatingRotationRules.Target(Simulation),
                 FoulType = "shot_timeout"
             });
-            Emit(MatchEventKind.Foul, late);
-            Emit(MatchEventKind.TurnResolved, late);
+            events.Emit(MatchEventKind.Foul, late);
+            events.Emit(MatchEventKind.TurnResolved, late);
             message = "Время на удар вышло";
             BeginTurn(1 - late, true, false);
         }
@@ -216,39 +214,16 @@ namespace Feltarium
             foreach (int number in numbers) { AlternatingRotationRules.Respot(Simulation, number); }
         }
 
-        public bool EventsSince(long after, List<MatchEvent> into)
-        {
-            into.Clear();
-            foreach (var evt in events)
-            {
-                if (evt.Number > after) { into.Add(evt); }
-            }
-            // Events are numbered without gaps, so one after `after` is lost when the oldest kept
-            // one is beyond after + 1.
-            return events.Count == 0 || events[0].Number <= after + 1;
-        }
+        public bool EventsSince(long after, List<MatchEvent> into) => events.EventsSince(after, into);
 
         public MatchSnapshot Snapshot()
         {
-            var balls = new MatchBallState[Simulation.Balls.Count];
-            for (int i = 0; i < balls.Length; i++)
-            {
-                var ball = Simulation.Balls[i];
-                balls[i] = new MatchBallState { Number = ball.Number, Position = ball.Position, Velocity = ball.Velocity,
-                    Height = ball.Height, InPlay = ball.InPlay };
-            }
             return new MatchSnapshot { Tick = TickNumber, Phase = phase, Player = player,
                 TurnSeconds = (config.ShotSeconds > 0 ? shotLeft : clockTicks[player]) * TickSeconds,
                 Points = (int[])points.Clone(), Pots = (int[])points.Clone(), Break = breakShot, Winner = winner,
-                Draw = draw, Message = message, Balls = balls, LastEvent = lastEvent,
+                Draw = draw, Message = message, Balls = MatchBallState.Capture(Simulation), LastEvent = events.LastEvent,
                 TargetBall = AlternatingRotationRules.Target(Simulation),
                 PlayerSeconds = new[] { clockTicks[0] * TickSeconds, clockTicks[1] * TickSeconds } };
-        }
-
-        private void Emit(MatchEventKind kind, int seat, int ball = 0, int pocket = 0)
-        {
-            events.Add(new MatchEvent { Number = ++lastEvent, Kind = kind, Player = seat, Ball = ball, Pocket = pocket });
-            if (events.Count > KeptEvents) { events.RemoveAt(0); }
         }
     }
 }

@@ -12,11 +12,10 @@ namespace Feltarium
         private const float TickSeconds = 0.01f;
         // A shot still moving after 60 s (6000 ticks) means the simulation is stuck.
         private const int MaxShotTicks = 6000;
-        private const int KeptEvents = 256;
         public readonly string Id;
         private readonly PoolSimulation sim = new PoolSimulation();
         private readonly CompetitiveRules rules = new CompetitiveRules();
-        private readonly List<MatchEvent> events = new List<MatchEvent>();
+        private readonly MatchEventLog events = new MatchEventLog();
         private readonly long[] lastNumbers = new long[2];
         // The clock is counted in whole ticks, so a limit of N s times out after exactly N·100.
         private readonly int turnTicks;
@@ -24,7 +23,6 @@ namespace Feltarium
         private int shotTicks;
         private int shooter;
         private bool moving, faulted;
-        private long lastEvent;
 
         public long TickNumber { get; private set; }
 
@@ -78,8 +76,8 @@ namespace Feltarium
                 if (--turnLeft > 0) { return; }
                 int late = rules.Player;
                 rules.TimeOut();
-                Emit(MatchEventKind.Foul, late);
-                Emit(MatchEventKind.TurnResolved, late);
+                events.Emit(MatchEventKind.Foul, late);
+                events.Emit(MatchEventKind.TurnResolved, late);
                 turnLeft = turnTicks;
                 return;
             }
@@ -87,7 +85,7 @@ namespace Feltarium
             sim.Step(TickSeconds);
             for (int i = seen; i < sim.Pocketed.Count; i++)
             {
-                Emit(MatchEventKind.BallPocketed, shooter, sim.Pocketed[i].Number, sim.Pocketed[i].Pocket);
+                events.Emit(MatchEventKind.BallPocketed, shooter, sim.Pocketed[i].Number, sim.Pocketed[i].Pocket);
             }
             if (!sim.Settled)
             {
@@ -96,43 +94,20 @@ namespace Feltarium
             }
             moving = false;
             rules.Resolve(sim);
-            if (rules.BallInHand) { Emit(MatchEventKind.Foul, shooter); }
-            Emit(MatchEventKind.TurnResolved, shooter);
+            if (rules.BallInHand) { events.Emit(MatchEventKind.Foul, shooter); }
+            events.Emit(MatchEventKind.TurnResolved, shooter);
             turnLeft = turnTicks;
         }
 
-        public bool EventsSince(long after, List<MatchEvent> into)
-        {
-            into.Clear();
-            foreach (var evt in events)
-            {
-                if (evt.Number > after) { into.Add(evt); }
-            }
-            // Events are numbered without gaps, so one after `after` is lost when the oldest kept
-            // one is beyond after + 1.
-            return events.Count == 0 || events[0].Number <= after + 1;
-        }
+        public bool EventsSince(long after, List<MatchEvent> into) => events.EventsSince(after, into);
 
         public MatchSnapshot Snapshot()
         {
-            var balls = new MatchBallState[sim.Balls.Count];
-            for (int i = 0; i < balls.Length; i++)
-            {
-                var ball = sim.Balls[i];
-                balls[i] = new MatchBallState { Number = ball.Number, Position = ball.Position, Velocity = ball.Velocity,
-                    Height = ball.Height, InPlay = ball.InPlay };
-            }
             return new MatchSnapshot { Tick = TickNumber, Phase = Phase, Player = rules.Player,
                 TurnSeconds = turnLeft * TickSeconds, Points = (int[])rules.Points.Clone(), Pots = (int[])rules.Pots.Clone(),
                 Break = rules.Break, Winner = rules.Winner, Draw = rules.Draw, Message = rules.Message,
                 LastAward = rules.LastAward, LastPots = rules.LastPots, LastPocket = rules.LastPocket,
-                LastScoringBall = rules.LastScoringBall, Balls = balls, LastEvent = lastEvent };
-        }
-
-        private void Emit(MatchEventKind kind, int player, int ball = 0, int pocket = 0)
-        {
-            events.Add(new MatchEvent { Number = ++lastEvent, Kind = kind, Player = player, Ball = ball, Pocket = pocket });
-            if (events.Count > KeptEvents) { events.RemoveAt(0); }
+                LastScoringBall = rules.LastScoringBall, Balls = MatchBallState.Capture(sim), LastEvent = events.LastEvent };
         }
     }
 }

@@ -45,6 +45,18 @@ namespace Feltarium
         public Vector2 Velocity;
         public float Height;
         public bool InPlay;
+
+        public static MatchBallState[] Capture(PoolSimulation sim)
+        {
+            var balls = new MatchBallState[sim.Balls.Count];
+            for (int i = 0; i < balls.Length; i++)
+            {
+                var ball = sim.Balls[i];
+                balls[i] = new MatchBallState { Number = ball.Number, Position = ball.Position, Velocity = ball.Velocity,
+                    Height = ball.Height, InPlay = ball.InPlay };
+            }
+            return balls;
+        }
     }
 
     /// <summary>
@@ -71,6 +83,35 @@ namespace Feltarium
         public long LastEvent;
         public int TargetBall;
         public float[] PlayerSeconds;
+    }
+
+    /// <summary>
+    /// A session's events, numbered without gaps. Only the last 256 are kept, so a reader that
+    /// fell further behind is told it lost some.
+    /// </summary>
+    public sealed class MatchEventLog
+    {
+        private const int Kept = 256;
+        private readonly List<MatchEvent> events = new List<MatchEvent>();
+
+        public long LastEvent { get; private set; }
+
+        public void Emit(MatchEventKind kind, int player, int ball = 0, int pocket = 0)
+        {
+            events.Add(new MatchEvent { Number = ++LastEvent, Kind = kind, Player = player, Ball = ball, Pocket = pocket });
+            if (events.Count > Kept) { events.RemoveAt(0); }
+        }
+
+        public bool EventsSince(long after, List<MatchEvent> into)
+        {
+            into.Clear();
+            foreach (var evt in events)
+            {
+                if (evt.Number > after) { into.Add(evt); }
+            }
+            // One after `after` is lost when the oldest kept one is beyond after + 1.
+            return events.Count == 0 || events[0].Number <= after + 1;
+        }
     }
 
     /// <summary>
