@@ -43,7 +43,7 @@ namespace Feltarium
             Simulation.Rack(AlternatingRotationRules.LastBall);
             // Nobody aims the break: the cue ball on the head spot is sent at the apex with a
             // slight random angle, so racks open differently.
-            float angle = ((float)new System.Random().NextDouble() - 0.5f) * 2f * Mathf.Deg2Rad;
+            float angle = UnityEngine.Random.Range(-1f, 1f) * Mathf.Deg2Rad;
             Simulation.Shoot(new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)), BreakSpeed, Vector2.zero, 0f);
         }
 
