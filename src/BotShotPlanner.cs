@@ -12,9 +12,8 @@ namespace Feltarium
     {
         private const float Radius = PoolSimulation.BallRadius;
         private const float Diameter = 2f * Radius;
-        // Deceleration of a rolling ball on PoolSimulation's cloth (m/s²): its rolling friction
-        // times g.
-        private const float Rolling = .103f;
+        // Deceleration of a rolling ball on PoolSimulation's cloth (m/s²).
+        private const float Rolling = PoolSimulation.RollFriction * PoolSimulation.Gravity;
 
         public static bool TryPlan(PoolSimulation sim, CompetitiveRules rules, BotDifficulty difficulty,
             out BotShotPlan plan)

@@ -13,9 +13,9 @@ namespace Feltarium
     {
         public const float BallRadius = 0.028575f;
         private const float R = BallRadius;
-        private const float Gravity = 9.81f;
+        internal const float Gravity = 9.81f;
         private const float SlideFriction = .2f;
-        private const float RollFriction = .0085f;
+        internal const float RollFriction = .0085f;
         // Angular deceleration of side spin (rad/s²) from the cloth under the ball.
         private const float SpinDecay = 25f;
         private const float BallRestitution = .95f;
