@@ -848,6 +848,7 @@ namespace Feltarium
             playtest?.RematchRequested(false);
             playtest?.EndSession();
             playtest = null;
+            selectedProfiles[0] = selectedProfiles[1] = null;
             localMatch = false; botRotationOpponent = false; openingPending = false;
             localHandoffPending = false; localSession = null; rotationSnapshot = null; rotationHintRemaining = 0f;
             NewRack(true);

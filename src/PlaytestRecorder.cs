@@ -147,12 +147,13 @@ namespace Feltarium
         }
 
         /// <summary>
-        /// Files written in the same instant are told apart by name, which starts with the time.
+        /// The recording still being written (.part) is included: its lines are whole at every
+        /// moment. Files written in the same instant are told apart by name, which starts with the time.
         /// </summary>
         public static string ExportLatest(string dir)
         {
             if (!Directory.Exists(dir)) { return null; }
-            string latest = Directory.GetFiles(dir, "*.jsonl").OrderBy(File.GetLastWriteTimeUtc)
+            string latest = Directory.GetFiles(dir, "*.jsonl*").OrderBy(File.GetLastWriteTimeUtc)
                 .ThenBy(f => f, StringComparer.Ordinal).LastOrDefault();
             return latest == null ? null : File.ReadAllText(latest);
         }

@@ -84,6 +84,9 @@ namespace Feltarium.Tests
             Assert.True(Shown(result) && Shown("Счёт " + a + " : " + b));
             Assert.Contains(EngineHost.Drawn, i => i.Text != null && i.Text.StartsWith("Ударов " + shots + " · фолы Аня "));
             Assert.False(Game.UiLocalHandoffPending);
+            // The bot match that follows is the player's and the bot's again.
+            Press("ЗАВЕРШИТЬ");
+            Assert.Equal(("Вы", "Бот"), (Game.UiPlayerName(0), Game.UiPlayerName(1)));
         }
 
         [Fact]
@@ -168,7 +171,7 @@ namespace Feltarium.Tests
         }
 
         [Fact]
-        public void ExportCopiesTheFinishedSessionsRecording()
+        public void ExportCopiesTheRunningAndThenTheFinishedSessionsRecording()
         {
             GUIUtility.systemCopyBuffer = "";
             PickPair();
@@ -178,13 +181,18 @@ namespace Feltarium.Tests
             Press("ДВА ИГРОКА");
             Press("НАЧАТЬ");
             ShootNearest();
-            Press("МЕНЮ");
+            JsonElement[] Exported()
+            {
+                Press("МЕНЮ");
+                Press("ЭКСПОРТ ДАННЫХ");
+                Assert.True(Shown("Данные плейтеста скопированы в буфер обмена"));
+                return GUIUtility.systemCopyBuffer.Split('\n', System.StringSplitOptions.RemoveEmptyEntries)
+                    .Select(l => JsonDocument.Parse(l).RootElement).ToArray();
+            }
+            // The match is still being played: its recording is not yet published.
+            Assert.Equal(new[] { "session", "rack", "starter", "shot" }, Exported().Select(l => l.GetProperty("type").GetString()));
             Press("ЗАВЕРШИТЬ МАТЧ");
-            Press("МЕНЮ");
-            Press("ЭКСПОРТ ДАННЫХ");
-            Assert.True(Shown("Данные плейтеста скопированы в буфер обмена"));
-            var lines = GUIUtility.systemCopyBuffer.Split('\n', System.StringSplitOptions.RemoveEmptyEntries)
-                .Select(l => JsonDocument.Parse(l).RootElement).ToArray();
+            var lines = Exported();
             Assert.Equal(new[] { "session", "rack", "starter", "shot", "rematch", "end" }, lines.Select(l => l.GetProperty("type").GetString()));
             Assert.Equal("FELTARIUM_COMPETITIVE_0_1", lines[0].GetProperty("ruleset").GetString());
             Assert.Equal(("Аня", "Борис"), (lines[0].GetProperty("first").GetProperty("name").GetString(), lines[0].GetProperty("second").GetProperty("name").GetString()));

@@ -58,8 +58,8 @@ namespace Feltarium.Tests
             recorder.EndRack(Snap(1));
             recorder.RematchRequested(false);
 
-            Assert.Single(Directory.GetFiles(dir, "*.jsonl.part"));
-            Assert.Null(PlaytestRecorder.ExportLatest(dir));
+            // The session still being written is exported as it stands.
+            Assert.Equal(File.ReadAllText(Assert.Single(Directory.GetFiles(dir, "*.jsonl.part"))), PlaytestRecorder.ExportLatest(dir));
             Assert.Equal(4, recorder.ShotCount);
             Assert.Equal(1, recorder.Fouls(0));
             Assert.Equal(1, recorder.Fouls(1));
