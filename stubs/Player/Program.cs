@@ -77,12 +77,18 @@ namespace Feltarium.Player
                     EngineHost.Click(F(3), F(4));
                     break;
                 case "key":
+                case "hold":
+                case "release":
                     Keyboard.current ??= new Keyboard();
                     var key = typeof(Keyboard).GetField(w[1] + "Key", BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase)?.GetValue(Keyboard.current) as KeyControl;
-                    key?.Set(true);
-                    EngineHost.Frames(key == null ? 0 : N(2, 1));
-                    key?.Set(false);
-                    EngineHost.Frame();
+                    // hold and release keep the key as they set it across the commands that follow (Ctrl for a wheel zoom).
+                    key?.Set(w[0] != "release");
+                    if (key != null && w[0] == "key")
+                    {
+                        EngineHost.Frames(N(2, 1));
+                        key.Set(false);
+                        EngineHost.Frame();
+                    }
                     Say(key != null, "no such key: " + w[1]);
                     break;
                 case "type":
@@ -122,6 +128,20 @@ namespace Feltarium.Player
                     {
                         Console.WriteLine(go.name + (go.activeSelf ? " active " : " hidden ") + go.transform.position);
                     }
+                    // Then the aim preview, the cue stick and the camera.
+                    foreach (LineRenderer l in EngineHost.Scene.Select(g => g.GetComponent<LineRenderer>()).Where(l => l != null && l.enabled))
+                    {
+                        Console.WriteLine(l.gameObject.name + " points " + l.positionCount
+                            + (l.positionCount > 0 ? " " + l.GetPosition(0) + " to " + l.GetPosition(l.positionCount - 1) : ""));
+                    }
+                    foreach (GameObject cue in EngineHost.Scene.Where(g => g.name == "Cue stick"))
+                    {
+                        Console.WriteLine(cue.name + (cue.activeSelf ? " active " : " hidden ") + cue.transform.position + " up " + cue.transform.up);
+                    }
+                    Camera cam = Camera.main;
+                    Console.WriteLine("Camera " + cam.transform.position + " forward " + cam.transform.forward + (cam.orthographic
+                        ? " orthographic size " + cam.orthographicSize.ToString("F2", CultureInfo.InvariantCulture)
+                        : " field of view " + cam.fieldOfView.ToString("F1", CultureInfo.InvariantCulture)));
                     break;
                 case "sounds":
                     EngineHost.Sounds.ForEach(Console.WriteLine);

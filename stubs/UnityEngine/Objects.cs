@@ -238,6 +238,7 @@ namespace UnityEngine
         }
 
         public void SetPosition(int index, Vector3 p) => positions[index] = p;
+        public Vector3 GetPosition(int index) => positions[index];
         public void SetPositions(Vector3[] points) => Array.Copy(points, positions, Math.Min(points.Length, positions.Length));
     }
 
