@@ -83,14 +83,19 @@ namespace Feltarium
         {
             for (float x = FootSpot.x; x < 1.12f; x += 0.005f)
             {
-                if (sim.IsFree(new Vector2(x, 0f), false)) { return new Vector2(x, 0f); }
+                if (Free(sim, new Vector2(x, 0f))) { return new Vector2(x, 0f); }
             }
             for (float x = FootSpot.x; x > -1.12f; x -= 0.005f)
             {
-                if (sim.IsFree(new Vector2(x, 0f), false)) { return new Vector2(x, 0f); }
+                if (Free(sim, new Vector2(x, 0f))) { return new Vector2(x, 0f); }
             }
             return FootSpot;
         }
+
+        // IsFree leaves the cue ball out, since it is the ball placed there; a respotted object
+        // ball must clear it too.
+        private static bool Free(PoolSimulation sim, Vector2 point) => sim.IsFree(point, false)
+            && !(sim.Cue != null && sim.Cue.InPlay && Vector2.Distance(point, sim.Cue.Position) < 2f * PoolSimulation.BallRadius);
 
         private static int PocketOf(PoolSimulation sim, int number)
         {

@@ -36,6 +36,9 @@ namespace Feltarium
         private bool openingPending;
         private bool localHandoffPending;
         private bool rotationMode;
+        // The menu's choice of game. It becomes rotationMode only when a match starts, so the
+        // match being played keeps its own mode.
+        private bool selectedRotationMode;
         private MatchSnapshot rotationSnapshot;
         private float rotationHintRemaining;
         /// <summary>
@@ -44,6 +47,9 @@ namespace Feltarium
         /// </summary>
         private const float LocalClassicTurnSeconds = 300f;
         private RotationConfig rotationConfig = RotationConfig.Default;
+        // The shot clock of the running rotation session; the menu may already have changed
+        // rotationConfig for the next one.
+        private int sessionShotSeconds;
         private int localBallCount = 7;
         private LocalProfiles profiles;
         private readonly LocalPlayerProfile[] selectedProfiles = new LocalPlayerProfile[2];
@@ -415,8 +421,8 @@ namespace Feltarium
             previewTimer = 0f;
         }
         internal bool UiRotationMode => localMatch && rotationMode;
-        internal bool UiSelectedRotationMode => rotationMode;
-        internal void UiSetRotationMode(bool selected) => rotationMode = selected;
+        internal bool UiSelectedRotationMode => selectedRotationMode;
+        internal void UiSetRotationMode(bool selected) => selectedRotationMode = selected;
         internal RotationConfig UiRotationConfig => rotationConfig;
         internal void UiSetRotationConfig(RotationConfig selected) => rotationConfig = selected;
         /// <summary>
@@ -453,7 +459,7 @@ namespace Feltarium
         /// </summary>
         internal int UiRotationPlayerSeconds(int seat) => rotationSnapshot?.PlayerSeconds != null
             ? Mathf.CeilToInt(rotationSnapshot.PlayerSeconds[seat]) : rotationConfig.PlayerSeconds;
-        internal int UiRotationShotLimit => rotationConfig.ShotSeconds;
+        internal int UiRotationShotLimit => sessionShotSeconds;
         internal int UiClassicTurnLimit => localMatch && !rotationMode ? Mathf.RoundToInt(LocalClassicTurnSeconds) : Mathf.RoundToInt(TurnDuration);
         internal int UiRotationNextTarget => AlternatingRotationRules.Next(UiRotationTarget);
         internal bool UiRotationHintVisible => UiRotationMode && rotationHintRemaining > 0f && UiCanAct && !shotActive && !UiPaused;
@@ -511,6 +517,7 @@ namespace Feltarium
         /// </summary>
         internal void UiStartLocalMatch(string firstId, string secondId)
         {
+            rotationMode = selectedRotationMode;
             profiles.RememberPair(firstId, secondId);
             selectedProfiles[0] = profiles.Find(firstId);
             selectedProfiles[1] = profiles.Find(secondId);
@@ -528,6 +535,7 @@ namespace Feltarium
         /// </summary>
         internal void UiStartBotMatch(string profileId = null)
         {
+            rotationMode = selectedRotationMode;
             playtest?.EndSession();
             if (profileId != null) { profiles.RememberSolo(profileId); }
             LocalPlayerProfile guest = profiles.Find(profileId) ?? new LocalPlayerProfile { id = "local-guest", name = "Игрок" };
@@ -606,6 +614,7 @@ namespace Feltarium
         private void StartLocalSession(int breaker)
         {
             localHandoffPending = false;
+            sessionShotSeconds = rotationConfig.ShotSeconds;
             // Each session gets a new GUID written as 32 hex digits without hyphens.
             localSession = rotationMode
                 ? new AlternatingRotationSession(Guid.NewGuid().ToString("N"), breaker, rotationConfig)
@@ -1262,7 +1271,7 @@ namespace Feltarium
                 if ((held || released) && insideTable)
                 {
                     if (TryScreenPoint(screen, out Vector2 point))
-                    { placementPreview = point; placementPreviewActive = true; placementPreviewValid = simulation.IsFree(point, rules.Break); }
+                    { placementPreview = point; placementPreviewActive = true; placementPreviewValid = simulation.IsFree(point, rules.Break || UiRotationKitchen); }
                 }
             }
             else if (held)
@@ -1681,7 +1690,7 @@ namespace Feltarium
         /// </summary>
         private void NewRack(bool newMatch = false)
         {
-            if (newMatch) { matchWins[0] = matchWins[1] = 0; matchPoints[0] = matchPoints[1] = matchPots[0] = matchPots[1] = 0; racksPlayed = 0; drawReplays = 0; lagCompleted = false; }
+            if (newMatch) { matchWins[0] = matchWins[1] = 0; matchPoints[0] = matchPoints[1] = matchPots[0] = matchPots[1] = 0; racksPlayed = 0; drawReplays = 0; lagCompleted = false; lagActive = false; }
             foreach (var view in views.Values) { if (view != null) { Destroy(view.gameObject); } }
             views.Clear(); killfeed.Clear(); mobileFeed.Clear();
             if (!localMatch && racksPlayed == 4 && !lagCompleted)
@@ -1690,15 +1699,15 @@ namespace Feltarium
                 return;
             }
             simulation.Rack(localMatch && !rotationMode ? localBallCount : 7);
-            // Break alternates each rack. A draw replay also flips it, and rack five alternates
-            // from the lag winner.
-            int firstPlayer = racksPlayed < 4 ? (racksPlayed + drawReplays) % 2 : (fifthBreaker + drawReplays) % 2;
+            // Break alternates each rack. A draw replay also flips it, and rack five of a bot
+            // match alternates from the lag winner.
+            int firstPlayer = racksPlayed < 4 || localMatch ? (racksPlayed + drawReplays) % 2 : (fifthBreaker + drawReplays) % 2;
             if (localMatch && rotationMode)
             {
                 firstPlayer = rotationConfig.StarterPolicy == RotationStarterPolicy.First ? 0 :
                     rotationConfig.StarterPolicy == RotationStarterPolicy.Second ? 1 :
                     rotationConfig.StarterPolicy == RotationStarterPolicy.Random ? UnityEngine.Random.Range(0, 2) :
-                    racksPlayed % 2;
+                    (racksPlayed + drawReplays) % 2;
             }
             rules.Restart(firstPlayer);
             if (localMatch) { StartLocalSession(firstPlayer); }
@@ -1803,7 +1812,7 @@ namespace Feltarium
 
         /// <summary>
         /// A local match is stepped by its session, and bot play steps the simulation here only
-        /// while a shot is moving.
+        /// while a shot is moving and the menu is closed.
         /// </summary>
         private void FixedUpdate()
         {
@@ -1812,7 +1821,7 @@ namespace Feltarium
                 StepLocalMatch();
                 return;
             }
-            if (!shotActive) { return; }
+            if (!shotActive || UiPaused) { return; }
             simulation.Step(Time.fixedDeltaTime);
             poolAudio.PlayImpacts(simulation.ImpactEvents);
             // Announces only the pots added since the last step.
@@ -2131,7 +2140,7 @@ namespace Feltarium
             if (rules.BallInHand)
             {
                 if ((pressed || held) && playInput && TryScreenPoint(pos, out Vector2 world))
-                { placementPreview = world; placementPreviewActive = true; placementPreviewValid = simulation.IsFree(world, rules.Break); }
+                { placementPreview = world; placementPreviewActive = true; placementPreviewValid = simulation.IsFree(world, rules.Break || UiRotationKitchen); }
                 return;
             }
             if (pressed && tipArea.Contains(local))
@@ -2383,6 +2392,8 @@ namespace Feltarium
                     Tip = Vector2.zero, Power = botPowerTarget, Elevation = elevation }) != MatchCommandResult.Accepted)
                 { botPhase = BotPhase.Choosing; botWait = 0.3f; return; }
                 poolAudio.CueStrike(botStrength);
+                // The player's next turn starts from the default power, as in classic bot play.
+                this.power = DefaultAimPower;
                 botPhase = BotPhase.None;
                 return;
             }
@@ -2614,7 +2625,7 @@ namespace Feltarium
                     Vector3 point = gameCamera.WorldToScreenPoint(World(simulation.Pockets[pocket], 0.06f));
                     if (point.z > 0f)
                     {
-                        // The ring grows as the effect fades: 42 px at 1.7 s left, about 126 px at
+                        // The ring grows as the effect fades: 42 px at 1.7 s left, about 107 px at
                         // the end.
                         float size = 42f + (1.7f - effectRemaining) * 38f;
                         GUI.DrawTexture(new Rect(point.x / scale - size * .5f, (Screen.height - point.y) / scale - size * .5f, size, size), effectRingTexture);

@@ -169,6 +169,12 @@ namespace Feltarium.Tests
             Assert.True(Until(() => Game.UiStatus != LagStatus));
             Assert.Equal("ВЫ ВЫИГРАЛИ КОНТРОЛЬНЫЙ УДАР", Game.UiEffect);
             Assert.Equal(0, Game.UiPlayer);
+            // A new match started from the lag begins with its break, not with the lag.
+            Game.UiNewMatch();
+            ToTheLag();
+            Assert.True(Shown(LagStatus));
+            StartBotMatch();
+            Assert.Equal("Разбой", Game.UiStatus);
         }
 
         [Fact]
@@ -196,6 +202,11 @@ namespace Feltarium.Tests
             Assert.True(Game.UiMoving);
             Vector3 moved = BallView(0).transform.position - start;
             Assert.InRange(Mathf.Atan2(moved.z, moved.x) * Mathf.Rad2Deg, 21.3f, 22.3f);
+            // The menu pauses the shot until play resumes.
+            keys.spaceKey.Set(false);
+            Press("МЕНЮ");
+            EngineHost.Run(20f);
+            Assert.True(Game.UiMoving);
         }
     }
 }

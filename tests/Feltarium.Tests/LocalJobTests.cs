@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Reflection;
 using System.Text.Json;
 using Feltarium;
 using UnityEngine;
@@ -38,6 +39,10 @@ namespace Feltarium.Tests
             Vector2 cue = At("Ball 0");
             ShootAt(ObjectBalls().OrderBy(b => (b - cue).magnitude).First());
         }
+
+        // Counts that whole racks would leave, set as minutes of play would.
+        private void SetField(string name, int value) =>
+            typeof(FeltariumGame).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Game, value);
 
         private void PickPair()
         {
@@ -84,7 +89,13 @@ namespace Feltarium.Tests
             Assert.True(Shown(result) && Shown("Счёт " + a + " : " + b));
             Assert.Contains(EngineHost.Drawn, i => i.Text != null && i.Text.StartsWith("Ударов " + shots + " · фолы Аня "));
             Assert.False(Game.UiLocalHandoffPending);
+            // Past four racks the break still alternates: no lag is played on one device.
+            SetField("racksPlayed", 5);
+            SetField("drawReplays", 0);
+            Press("РЕВАНШ");
+            Assert.True(Shown("Разбивает: Борис"));
             // The bot match that follows is the player's and the bot's again.
+            Press("МЕНЮ");
             Press("ЗАВЕРШИТЬ");
             Assert.Equal(("Вы", "Бот"), (Game.UiPlayerName(0), Game.UiPlayerName(1)));
         }
@@ -121,6 +132,13 @@ namespace Feltarium.Tests
             Assert.True(Game.UiRotationKitchen, "no scratch");
             // Without respotting, a scratch costs no time from the player clock.
             Assert.Equal(300, Game.UiRotationPlayerSeconds(0));
+            // Борис drags the cue ball past the head string: the spot is refused while he holds it.
+            Press("Я ГОТОВ");
+            Vector3 spot = Camera.main.WorldToScreenPoint(new Vector3(.3f, 0f, .3f));
+            EngineHost.Point(spot.x, Screen.height - spot.y, true);
+            EngineHost.Frame();
+            Assert.False(Game.UiPlacementValid);
+            EngineHost.Point(spot.x, Screen.height - spot.y, false);
         }
 
         [Fact]
@@ -133,6 +151,12 @@ namespace Feltarium.Tests
             Press("НАЧАТЬ");
             Assert.True(Until(() => !Game.UiMoving));
             Assert.Equal(0, Game.UiPlayer);
+            // The menu's settings are for the next match: the one being played keeps its own.
+            Press("МЕНЮ");
+            Press("На удар");
+            Press("КЛАССИКА");
+            Press("ПРОДОЛЖИТЬ");
+            Assert.Equal((true, 30), (Game.UiRotationMode, Game.UiRotationShotLimit));
             ShootNearest();
             Assert.Equal(1, Game.UiPlayer);
             Assert.False(Game.UiLocalHandoffPending || Game.UiCanAct);
@@ -143,6 +167,11 @@ namespace Feltarium.Tests
             Assert.Equal(0, Game.UiPlayer);
             Assert.Equal(2, Game.UiLocalShotCount);
             Assert.True(Game.UiCanAct || Game.UiPlacing);
+            Assert.Equal(.58f, Game.UiPower);
+            // "By turns" also passes the start on after a drawn rack.
+            SetField("drawReplays", 1);
+            Game.UiLocalRematch();
+            Assert.Equal(1, Game.UiPlayer);
         }
 
         [Fact]

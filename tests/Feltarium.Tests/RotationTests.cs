@@ -81,6 +81,8 @@ namespace Feltarium.Tests
         public void ARunCountsOutOfOrderBallsGoBackAndAnEmptyTableEndsTheRack()
         {
             var s = Ready(RotationConfig.Default);
+            // The cue ball rests on the foot spot, so ball 4 goes back behind it.
+            s.Simulation.Cue.Position = new Vector2(.56f, 0f);
             var shot = Shot(s, 1, false, 1, 2, 4);
             Assert.Null(shot.FoulType);
             Assert.Equal(new[] { 1, 2 }, shot.Counted);
@@ -92,6 +94,7 @@ namespace Feltarium.Tests
             Assert.Equal(3, snap.TargetBall);
             Assert.Equal(new[] { 2, 0 }, snap.Points);
             Assert.True(s.Simulation.Balls.Find(b => b.Number == 4).InPlay);
+            Assert.True(Vector2.Distance(s.Simulation.Balls.Find(b => b.Number == 4).Position, s.Simulation.Cue.Position) >= 2f * PoolSimulation.BallRadius);
             var events = new List<MatchEvent>();
             Assert.True(s.EventsSince(0, events));
             Assert.DoesNotContain(events, e => e.Kind == MatchEventKind.Foul);
