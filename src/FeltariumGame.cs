@@ -1707,7 +1707,7 @@ namespace Feltarium
                 firstPlayer = rotationConfig.StarterPolicy == RotationStarterPolicy.First ? 0 :
                     rotationConfig.StarterPolicy == RotationStarterPolicy.Second ? 1 :
                     rotationConfig.StarterPolicy == RotationStarterPolicy.Random ? UnityEngine.Random.Range(0, 2) :
-                    (racksPlayed + drawReplays) % 2;
+                    firstPlayer;
             }
             rules.Restart(firstPlayer);
             if (localMatch) { StartLocalSession(firstPlayer); }
