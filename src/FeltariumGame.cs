@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Feltarium;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
@@ -1055,13 +1054,13 @@ namespace Feltarium
         internal bool UiActionCamera => shotActive || actionCameraHold > 0f;
         internal string UiCameraPresentationName => UiActionCamera ? "Стол"
             : rules.Finished ? "Кино" : UiCameraName;
-        internal string UiCameraName => (ViewMode)cameraMode == ViewMode.Top ? "Сверху"
-            : (ViewMode)cameraMode == ViewMode.Orbit ? "У стола" : "Прицел";
+        internal string UiCameraName => cameraMode == ViewMode.Top ? "Сверху"
+            : cameraMode == ViewMode.Orbit ? "У стола" : "Прицел";
         internal bool UiPrecisionAiming => precisionAim
-            && (ViewMode)cameraMode != ViewMode.Orbit;
+            && cameraMode != ViewMode.Orbit;
         internal int UiAimSensitivityPercent => precisionAim ? 10 : 100;
         internal bool UiCueBlocked => !cueClear;
-        internal bool UiAimCueVisible => (ViewMode)cameraMode == ViewMode.Aim && !shotActive
+        internal bool UiAimCueVisible => cameraMode == ViewMode.Aim && !shotActive
             && !rules.Finished && !rules.BallInHand && simulation.Cue.InPlay
             && (ReadyToShoot() || botPhase == BotPhase.Aiming
                 || botPhase == BotPhase.Stroke);
@@ -1069,7 +1068,7 @@ namespace Feltarium
             ? gameCamera.WorldToScreenPoint(World(simulation.Cue.Position,
                 0.028575f)) : Vector3.back;
         internal bool UiCharging => charging;
-        internal string UiCameraHint => (ViewMode)cameraMode
+        internal string UiCameraHint => cameraMode
             == ViewMode.Orbit ? "Ведите — обзор · щипок — масштаб"
             : "Ведите вбок — угол · щипок — масштаб";
         internal void UiSetCamera(int mode)
