@@ -1136,12 +1136,12 @@ namespace Feltarium
             var touchscreen = Touchscreen.current;
             if (touchscreen == null)
             {
-                var mice = Mouse.current;
-                if (mice != null)
+                var mouse = Mouse.current;
+                if (mouse != null)
                 {
-                    HandleMobileTablePointer(mice.position.ReadValue(),
-                        mice.leftButton.wasPressedThisFrame, mice.leftButton.isPressed,
-                        mice.leftButton.wasReleasedThisFrame);
+                    HandleMobileTablePointer(mouse.position.ReadValue(),
+                        mouse.leftButton.wasPressedThisFrame, mouse.leftButton.isPressed,
+                        mouse.leftButton.wasReleasedThisFrame);
                 }
                 return;
             }
@@ -1223,7 +1223,7 @@ namespace Feltarium
             var touchscreen = Touchscreen.current;
             if (touchscreen != null)
             {
-                int held2 = 0;
+                int tableFingers = 0;
                 Vector2 firstTouch = default, secondTouch = default;
                 foreach (var contact in touchscreen.touches)
                 {
@@ -1231,11 +1231,11 @@ namespace Feltarium
                         || hudTouchIds.Contains(contact.touchId.ReadValue())) { continue; }
                     Vector2 point = contact.position.ReadValue();
                     if (!mobileHud.PlayPixels.Contains(point) || mobileHud.IsCueControl(point)) { continue; }
-                    if (held2 == 0) { firstTouch = point; }
-                    else if (held2 == 1) { secondTouch = point; }
-                    held2++;
+                    if (tableFingers == 0) { firstTouch = point; }
+                    else if (tableFingers == 1) { secondTouch = point; }
+                    tableFingers++;
                 }
-                if (held2 >= 2)
+                if (tableFingers >= 2)
                 {
                     float distance = Vector2.Distance(firstTouch, secondTouch);
                     // The zoom ratio is the current finger distance over the previous one. A
@@ -1247,7 +1247,7 @@ namespace Feltarium
                 // lifted, so lifting one finger does not turn the pinch into an aim drag.
                 if (multiTouch)
                 {
-                    if (held2 == 0) { multiTouch = false; }
+                    if (tableFingers == 0) { multiTouch = false; }
                     pointerTracking = false; return;
                 }
             }
@@ -1350,9 +1350,9 @@ namespace Feltarium
                 // fit the screen in either orientation with a small margin.
                 float minimumFootprint = portrait ? 1.31f : .75f;
                 float sideFootprint = portrait ? .75f : 1.31f;
-                float basis = Mathf.Max(minimumFootprint, sideFootprint / aspect)
+                float orthoSize = Mathf.Max(minimumFootprint, sideFootprint / aspect)
                     * (actionCamera ? 1.075f : 1.045f * topZoom);
-                ApplyCameraPose(-forward * 5f, rotation, basis, snap);
+                ApplyCameraPose(-forward * 5f, rotation, orthoSize, snap);
                 if (actionCamera) { EnsureActionFraming(aspect); }
                 return;
             }
@@ -2077,12 +2077,12 @@ namespace Feltarium
             }
             bool fine = keyboard.leftShiftKey.isPressed || keyboard.rightShiftKey.isPressed;
             // Holding Shift slows both the tap step and the held turn rate.
-            float snapStep = fine ? 12f : 42f;
-            float momentary = fine ? .2f : .8f;
-            if (keyboard.aKey.wasPressedThisFrame || keyboard.leftArrowKey.wasPressedThisFrame) { RotateAim(-momentary); }
-            if (keyboard.dKey.wasPressedThisFrame || keyboard.rightArrowKey.wasPressedThisFrame) { RotateAim(momentary); }
-            if (keyboard.aKey.isPressed || keyboard.leftArrowKey.isPressed) { RotateAim(-snapStep * Time.deltaTime); }
-            if (keyboard.dKey.isPressed || keyboard.rightArrowKey.isPressed) { RotateAim(snapStep * Time.deltaTime); }
+            float turnRate = fine ? 12f : 42f;
+            float tapStep = fine ? .2f : .8f;
+            if (keyboard.aKey.wasPressedThisFrame || keyboard.leftArrowKey.wasPressedThisFrame) { RotateAim(-tapStep); }
+            if (keyboard.dKey.wasPressedThisFrame || keyboard.rightArrowKey.wasPressedThisFrame) { RotateAim(tapStep); }
+            if (keyboard.aKey.isPressed || keyboard.leftArrowKey.isPressed) { RotateAim(-turnRate * Time.deltaTime); }
+            if (keyboard.dKey.isPressed || keyboard.rightArrowKey.isPressed) { RotateAim(turnRate * Time.deltaTime); }
             if (keyboard.wKey.wasPressedThisFrame || keyboard.upArrowKey.wasPressedThisFrame) { power = Mathf.Clamp(power + .02f, .15f, 1f); }
             if (keyboard.sKey.wasPressedThisFrame || keyboard.downArrowKey.wasPressedThisFrame) { power = Mathf.Clamp(power - .02f, .15f, 1f); }
             if (keyboard.wKey.isPressed || keyboard.upArrowKey.isPressed) { power = Mathf.Clamp(power + Time.deltaTime * .5f, .15f, 1f); }
@@ -2251,7 +2251,7 @@ namespace Feltarium
             float wobbleScale = .7f;
             float angularError = Mathf.Clamp(lateralError * wobbleScale, -.045f, .045f);
             float speed = Mathf.Max(PoolSimulation.ShotSpeed(.01f), PoolSimulation.ShotSpeed(power) * (1f - Mathf.Clamp01(Mathf.Abs(lateralError) * .8f) * .12f));
-            Vector2 cut = new Vector2(
+            Vector2 direction = new Vector2(
                 aim.x * Mathf.Cos(angularError) - aim.y * Mathf.Sin(angularError),
                 aim.x * Mathf.Sin(angularError) + aim.y * Mathf.Cos(angularError));
             ResolveCueClearance();
@@ -2262,7 +2262,7 @@ namespace Feltarium
                 // The session receives power and the requested elevation, while bot play records
                 // speed and the effective elevation.
                 var result = SendLocal(seat, new MatchCommand { Kind = MatchCommandKind.Shoot,
-                    Direction = cut.normalized, Tip = tipOffset, Power = Mathf.Clamp(PoolSimulation.PowerForShotSpeed(speed), .01f, 1f), Elevation = cueElevation });
+                    Direction = direction.normalized, Tip = tipOffset, Power = Mathf.Clamp(PoolSimulation.PowerForShotSpeed(speed), .01f, 1f), Elevation = cueElevation });
                 if (result != MatchCommandResult.Accepted) { return; }
                 tipOffset = Vector2.zero; previewTimer = 0f;
                 poolAudio.CueStrike(speed);
@@ -2270,8 +2270,8 @@ namespace Feltarium
             }
             if (!lagActive) { rules.BeginShot(simulation); }
             BeginBotRecordedShot(rules.Player, new MatchCommand { Kind = MatchCommandKind.Shoot,
-                Direction = cut.normalized, Tip = tipOffset, Power = speed, Elevation = effectiveCueElevation });
-            simulation.Shoot(cut, speed, tipOffset, effectiveCueElevation);
+                Direction = direction.normalized, Tip = tipOffset, Power = speed, Elevation = effectiveCueElevation });
+            simulation.Shoot(direction, speed, tipOffset, effectiveCueElevation);
             tipOffset = Vector2.zero; previewTimer = 0f;
             shownPocketCount = 0; poolAudio.CueStrike(speed); shotActive = true; resolved = false;
         }
@@ -2488,10 +2488,10 @@ namespace Feltarium
                 { GUI.DrawTexture(icon, skewerIcon, ScaleMode.ScaleToFit, true); }
                 else if (killfeedAtlas != null)
                 {
-                    int icon_index = ShotHighlights.IconIndex(entry.Kind);
+                    int iconIndex = ShotHighlights.IconIndex(entry.Kind);
                     // The atlas is a 3 × 2 grid. Indices 0–2 are the top row, which in UV space is
                     // the upper half (v = 0.5).
-                    GUI.DrawTextureWithTexCoords(icon, killfeedAtlas, new Rect(icon_index % 3 / 3f, icon_index < 3 ? .5f : 0f, 1f / 3f, .5f));
+                    GUI.DrawTextureWithTexCoords(icon, killfeedAtlas, new Rect(iconIndex % 3 / 3f, iconIndex < 3 ? .5f : 0f, 1f / 3f, .5f));
                 }
                 string who = entry.Shooter == 0 ? "ВЫ" : "БОТ";
                 string name = ShotHighlights.Label(entry.Kind);
