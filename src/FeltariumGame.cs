@@ -2382,26 +2382,24 @@ namespace Feltarium
                 ExpireTurn();
                 return;
             }
-            Vector2 direction = botDirection;
             float elevation = 0f;
             charging = false;
             if (botRotationOpponent)
             {
-                if (SendLocal(1, new MatchCommand { Kind = MatchCommandKind.Shoot, Direction = direction.normalized,
+                if (SendLocal(1, new MatchCommand { Kind = MatchCommandKind.Shoot, Direction = botDirection.normalized,
                     Tip = Vector2.zero, Power = botPowerTarget, Elevation = elevation }) != MatchCommandResult.Accepted)
                 { botPhase = BotPhase.Choosing; botWait = 0.3f; return; }
                 poolAudio.CueStrike(botStrength);
                 // The player's next turn starts from the default power, as in classic bot play.
-                this.power = DefaultAimPower;
+                power = DefaultAimPower;
                 botPhase = BotPhase.None;
                 return;
             }
             rules.BeginShot(simulation);
-            float power = botStrength;
             BeginBotRecordedShot(rules.Player, new MatchCommand { Kind = MatchCommandKind.Shoot,
-                Direction = direction, Tip = Vector2.zero, Power = power, Elevation = elevation });
-            simulation.Shoot(direction, power, Vector2.zero, elevation);
-            shownPocketCount = 0; poolAudio.CueStrike(power); shotActive = true; resolved = false; botPhase = BotPhase.None;
+                Direction = botDirection, Tip = Vector2.zero, Power = botStrength, Elevation = elevation });
+            simulation.Shoot(botDirection, botStrength, Vector2.zero, elevation);
+            shownPocketCount = 0; poolAudio.CueStrike(botStrength); shotActive = true; resolved = false; botPhase = BotPhase.None;
         }
 
         /// <summary>
