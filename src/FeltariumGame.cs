@@ -122,7 +122,7 @@ namespace Feltarium
         private Vector2 aim = Vector2.right;
         private Vector2 tipOffset;
         private const float DefaultAimPower = 0.58f;
-        private float power = 0.58f;
+        private float power = DefaultAimPower;
         private float cueElevation;
         private float strokePowerBefore;
         private bool shotActive;
@@ -471,9 +471,8 @@ namespace Feltarium
         {
             var ball = simulation.Balls.Find(candidate => candidate.Number == number);
             // Vector3.back (z = −1) marks "not on screen" for callers that test z, the same as a
-            // point behind the camera. 0.028575 is the ball radius used throughout as the centre
-            // height.
-            return ball != null && ball.InPlay ? gameCamera.WorldToScreenPoint(World(ball.Position, 0.028575f)) : Vector3.back;
+            // point behind the camera. The ball's centre is one radius above the cloth.
+            return ball != null && ball.InPlay ? gameCamera.WorldToScreenPoint(World(ball.Position, PoolSimulation.BallRadius)) : Vector3.back;
         }
         internal bool UiRotationKitchen => UiRotationMode && localSession is AlternatingRotationSession rotation
             && rotation.KitchenPlacement;
@@ -1066,7 +1065,7 @@ namespace Feltarium
                 || botPhase == BotPhase.Stroke);
         internal Vector3 UiCueBallScreen => simulation.Cue.InPlay
             ? gameCamera.WorldToScreenPoint(World(simulation.Cue.Position,
-                0.028575f)) : Vector3.back;
+                PoolSimulation.BallRadius)) : Vector3.back;
         internal bool UiCharging => charging;
         internal string UiCameraHint => cameraMode
             == ViewMode.Orbit ? "Ведите — обзор · щипок — масштаб"
@@ -1372,7 +1371,7 @@ namespace Feltarium
                 // way at zoom 0.3.
                 float framingScale = Mathf.InverseLerp(1f, .3f, orbitZoomShown) * .82f;
                 target = Vector3.Lerp(Vector3.zero,
-                    World(simulation.Cue.Position, 0.028575f), framingScale);
+                    World(simulation.Cue.Position, PoolSimulation.BallRadius), framingScale);
                 // Half of the 50° vertical field of view.
                 float tangent = Mathf.Tan(25f * Mathf.Deg2Rad);
                 Vector3 screenUp = rotation * Vector3.up;
@@ -1397,7 +1396,7 @@ namespace Feltarium
             }
             else
             {
-                target = World(simulation.Cue.Position, 0.028575f)
+                target = World(simulation.Cue.Position, PoolSimulation.BallRadius)
                     + new Vector3(aim.x, 0f, aim.y)
                     * Mathf.Lerp(.3f, .55f, Mathf.InverseLerp(1f, 2.4f, aimZoom));
                 // Distance grows with pitch, from 1.05 m at 8° to 2.45 m at 78°, times the aim
@@ -1415,7 +1414,7 @@ namespace Feltarium
         {
             // Re-check the cue ball as a safety net so the framing can never hide it behind the HUD.
             if (!simulation.Cue.InPlay) { return; }
-            Vector3 cue = World(simulation.Cue.Position, 0.028575f);
+            Vector3 cue = World(simulation.Cue.Position, PoolSimulation.BallRadius);
             Vector3 viewport = gameCamera.WorldToViewportPoint(cue);
             if (viewport.z > 0f && viewport.x > .08f && viewport.x < .92f
                 && viewport.y > .08f && viewport.y < .92f) { return; }
@@ -1588,7 +1587,7 @@ namespace Feltarium
             skewerIcon = Resources.Load<Texture2D>("SkewerIcon");
             var ghost = GameObject.CreatePrimitive(PrimitiveType.Sphere);
             ghost.name = "Cue placement preview"; placementGhost = ghost.transform;
-            placementGhost.localScale = Vector3.one * .028575f * 2.15f;
+            placementGhost.localScale = Vector3.one * PoolSimulation.BallRadius * 2.15f;
             placementGhostRenderer = ghost.GetComponent<Renderer>();
             placementGhostRenderer.material = new Material(Shader.Find("Sprites/Default"));
             Destroy(ghost.GetComponent<Collider>()); ghost.SetActive(false);
@@ -1732,7 +1731,7 @@ namespace Feltarium
             {
                 GameObject item = GameObject.CreatePrimitive(PrimitiveType.Sphere);
                 item.name = "Ball " + ball.Number;
-                item.transform.localScale = Vector3.one * .028575f * 2f;
+                item.transform.localScale = Vector3.one * PoolSimulation.BallRadius * 2f;
                 Paint(item, BallColor(ball.Number));
                 BilliardsArt.DressBall(item, ball.Number);
                 Destroy(item.GetComponent<Collider>());
@@ -1757,7 +1756,7 @@ namespace Feltarium
             shotActive = resolved = false; aim = Vector2.right; power = DefaultAimPower; tipOffset = Vector2.zero; cueElevation = 0f; overview = true;
             BeginTurn();
             GameObject cue = GameObject.CreatePrimitive(PrimitiveType.Sphere);
-            cue.name = "Lag ball"; cue.transform.localScale = Vector3.one * .028575f * 2f;
+            cue.name = "Lag ball"; cue.transform.localScale = Vector3.one * PoolSimulation.BallRadius * 2f;
             Paint(cue, Color.white); BilliardsArt.DressBall(cue, 0); Destroy(cue.GetComponent<Collider>()); views.Add(0, cue.transform); SyncViews();
         }
 
@@ -2011,7 +2010,7 @@ namespace Feltarium
             for (int i = 0; i < 220; i++)
             {
                 sim.Step(.01f);
-                if (i % 4 == 0 || sim.FirstContact >= 0) { previewPoints.Add(World(sim.Cue.Position, 0.028575f + sim.Cue.Height + .014f)); }
+                if (i % 4 == 0 || sim.FirstContact >= 0) { previewPoints.Add(World(sim.Cue.Position, PoolSimulation.BallRadius + sim.Cue.Height + .014f)); }
                 if (sim.FirstContact >= 0) { contact = sim.FirstContact; break; }
                 if (Vector2.Distance(sim.Cue.Position, simulation.Cue.Position) > 2.2f || !sim.Cue.InPlay) { break; }
             }
@@ -2021,14 +2020,14 @@ namespace Feltarium
             if (contact < 0) { return; }
             var target = sim.Balls.Find(ball => ball.Number == contact);
             var objectPath = new List<Vector3>(48); var cuePath = new List<Vector3>(48);
-            if (target != null && target.InPlay) { objectPath.Add(World(target.Position, 0.028575f + target.Height + .014f)); }
-            if (sim.Cue.InPlay) { cuePath.Add(World(sim.Cue.Position, 0.028575f + sim.Cue.Height + .014f)); }
+            if (target != null && target.InPlay) { objectPath.Add(World(target.Position, PoolSimulation.BallRadius + target.Height + .014f)); }
+            if (sim.Cue.InPlay) { cuePath.Add(World(sim.Cue.Position, PoolSimulation.BallRadius + sim.Cue.Height + .014f)); }
             for (int i = 0; i < 150 && !sim.Settled; i++)
             {
                 sim.Step(.01f);
                 if (i % 4 != 0 && !sim.Settled) { continue; }
-                if (target != null && target.InPlay) { objectPath.Add(World(target.Position, 0.028575f + target.Height + .014f)); }
-                if (sim.Cue.InPlay) { cuePath.Add(World(sim.Cue.Position, 0.028575f + sim.Cue.Height + .014f)); }
+                if (target != null && target.InPlay) { objectPath.Add(World(target.Position, PoolSimulation.BallRadius + target.Height + .014f)); }
+                if (sim.Cue.InPlay) { cuePath.Add(World(sim.Cue.Position, PoolSimulation.BallRadius + sim.Cue.Height + .014f)); }
             }
             objectLine.positionCount = objectPath.Count > 1 ? objectPath.Count : 0;
             if (objectLine.positionCount > 0) { objectLine.SetPositions(objectPath.ToArray()); }
@@ -2288,7 +2287,7 @@ namespace Feltarium
             foreach (var ball in simulation.Balls)
             {
                 if (!ball.InPlay || !rules.Eligible(ball.Number, simulation)) { continue; }
-                Vector3 point = gameCamera.WorldToScreenPoint(World(ball.Position, 0.028575f));
+                Vector3 point = gameCamera.WorldToScreenPoint(World(ball.Position, PoolSimulation.BallRadius));
                 if (point.z <= 0f) { continue; }
                 float distance = Vector2.Distance(new Vector2(point.x, point.y), screen);
                 if (distance < bestBallDistance) { bestBall = ball; bestBallDistance = distance; }
@@ -2360,7 +2359,7 @@ namespace Feltarium
                 // the same pass.
                 Transform view = views[ball.Number];
                 view.gameObject.SetActive(ball.InPlay);
-                view.position = World(ball.Position, 0.028575f + ball.Height);
+                view.position = World(ball.Position, PoolSimulation.BallRadius + ball.Height);
             }
         }
 
