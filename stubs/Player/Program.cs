@@ -138,10 +138,14 @@ namespace Feltarium.Player
                     {
                         Console.WriteLine(cue.name + (cue.activeSelf ? " active " : " hidden ") + cue.transform.position + " up " + cue.transform.up);
                     }
+                    // With no game started there is no camera, so no camera line.
                     Camera cam = Camera.main;
-                    Console.WriteLine("Camera " + cam.transform.position + " forward " + cam.transform.forward + (cam.orthographic
-                        ? " orthographic size " + cam.orthographicSize.ToString("F2", CultureInfo.InvariantCulture)
-                        : " field of view " + cam.fieldOfView.ToString("F1", CultureInfo.InvariantCulture)));
+                    if (cam != null)
+                    {
+                        Console.WriteLine("Camera " + cam.transform.position + " forward " + cam.transform.forward + (cam.orthographic
+                            ? " orthographic size " + cam.orthographicSize.ToString("F2", CultureInfo.InvariantCulture)
+                            : " field of view " + cam.fieldOfView.ToString("F1", CultureInfo.InvariantCulture)));
+                    }
                     break;
                 case "sounds":
                     EngineHost.Sounds.ForEach(Console.WriteLine);
